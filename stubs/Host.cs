@@ -78,22 +78,8 @@ namespace Pulse
 
 	public abstract class DomainSecurityProvider
 	{
-		public Guid Id
-		{
-			get;
-			private set;
-		}
-
-		public string Name
-		{
-			get;
-			private set;
-		}
-
 		protected DomainSecurityProvider(Guid id, string name)
 		{
-			this.Id = id;
-			this.Name = name;
 		}
 
 		public void Validate()
