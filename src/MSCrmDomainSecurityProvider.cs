@@ -73,6 +73,12 @@ namespace Pulse.MSCrm
 				List<ExternalSystemLink> externalSystemLinks = accountStore.ListExternalSystemLinksForAccount(user);
 				QueryExpression q = createUserQuery(user, externalSystemLinks);
 
+				// An empty filter would match every systemuser, so no condition means no user.
+				if (q.Criteria.Filters[0].Conditions.Count == 0)
+				{
+					return AccessLevel.None;
+				}
+
 				try
 				{
 					EntityCollection ec = osp.RetrieveMultiple(q);
@@ -166,7 +172,7 @@ namespace Pulse.MSCrm
 			var q = new QueryExpression("systemuser");
 			q.ColumnSet = new ColumnSet("systemuserid");
 			// Conditions are OR-ed, so any matching e-mail, Live ID or domain name finds the user;
-			// with no e-mail and no usable links the filter is empty.
+			// with no e-mail and no usable links the filter is empty and OnGetAccess finds no user.
 			FilterExpression filter = q.Criteria.AddFilter(LogicalOperator.Or);
 
 			// Check for user's email address
