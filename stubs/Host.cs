@@ -99,12 +99,6 @@ namespace Pulse
 
 	public abstract class DomainSecurityProviderDescription
 	{
-		public bool Flag
-		{
-			get;
-			private set;
-		}
-
 		public Guid Id
 		{
 			get;
@@ -119,7 +113,6 @@ namespace Pulse
 
 		protected DomainSecurityProviderDescription(bool flag)
 		{
-			this.Flag = flag;
 		}
 
 		public DomainSecurityProvider CreateDomainSecurityProvider()
